@@ -289,8 +289,8 @@ namespace WpfApp3
             }
             catch (Exception ex)
             {
-                // Matched on the message text, including its leading space.
-                if (ex.Message.Contains(" disk I/O error"))
+                // Matched on the message text, which System.Data.SQLite trims.
+                if (ex.Message.Contains("disk I/O error"))
                 {
                     DbStatusTextBox.Text = $"Database error: {ex.Message} please, re-open the tool on Administrator mode";
                 }
@@ -533,7 +533,7 @@ namespace WpfApp3
         {
             // Every caller disposes this instance, so a new one is built per operation, and
             // pooling lets repeated opens reuse pooled connections.
-            string connectionString = $"Data Source=\"{filePath}\"; Version=3; Password=YOUR_DB_PASSWORD; Foreign Keys=True; Pooling=true; Max Pool Size=100;";
+            string connectionString = $"Data Source=\"{filePath}\"; Version=3; Password={DatabasePassword}; Foreign Keys=True; Pooling=true; Max Pool Size=100;";
             _Connection = new SQLiteConnection(connectionString);
         }
 

@@ -247,8 +247,8 @@ namespace WpfApp3
                             unique.Text = UniqueResult;
                             mac.Text = MacAddressResult;
 
-                            // Equal stored values are treated as the correct state.
-                            if (unique.Text == mac.Text)
+                            // Equal, non-empty stored values are treated as the correct state.
+                            if (unique.Text == mac.Text && mac.Text != "")
                             {
                                 unique.Background = new SolidColorBrush(Colors.Green);
                                 mac.Background = new SolidColorBrush(Colors.Green);
@@ -259,7 +259,7 @@ namespace WpfApp3
                             }
                             else if (mac.Text == "")
                             {
-                                // Reached only when the values differ and the stored MAC is empty.
+                                // Reached whenever the stored MAC is empty.
                                 unique.Background = new SolidColorBrush(Colors.Green);
                                 mac.Background = new SolidColorBrush(Colors.Red);
                                 unique.Foreground = new SolidColorBrush(Colors.White);
@@ -349,19 +349,25 @@ namespace WpfApp3
                     // Use the macAddress from the 'test' TextBox, assume it's provided correctly
                     string macAddress = test.Text; // macAddress passed from 'test' TextBox
 
-                    // Scenario 1: If MacAddress is empty and SystemUniqueId is empty
-                    if (string.IsNullOrEmpty(currentMacAddress) && string.IsNullOrEmpty(currentUniqueId))
+                    // The device is offline and no MAC is stored, so there is nothing to set either value from
+                    if (macAddress == "device offline" && string.IsNullOrEmpty(currentMacAddress))
                     {
-                        UpdateDatabase(cameraIp, macAddress, macAddress);
-                        // This message replaces the one UpdateDatabase just wrote, including its
-                        // no-rows message; the same holds in each scenario below.
+                        DbStatusTextBox.Text = "The device is offline and the MAC Address is empty, so there is no MAC to set. No update made.";
+                        DbStatusTextBox.Foreground = new SolidColorBrush(Colors.Red);
+                    }
+                    // Scenario 1: If MacAddress is empty and SystemUniqueId is empty
+                    else if (string.IsNullOrEmpty(currentMacAddress) && string.IsNullOrEmpty(currentUniqueId))
+                    {
+                        if (!UpdateDatabase(cameraIp, macAddress, macAddress)) return;
+                        // This message replaces the success message UpdateDatabase just wrote; the
+                        // same holds in each scenario below.
                         DbStatusTextBox.Text = "MAC Address and SystemUniqueId were empty. Both set from arpMac.";
                         DbStatusTextBox.Foreground = new SolidColorBrush(Colors.GreenYellow);
                     }
                     // Scenario 2: MacAddress is empty, SystemUniqueId has value
                     else if (string.IsNullOrEmpty(currentMacAddress) && !string.IsNullOrEmpty(currentUniqueId))
                     {
-                        UpdateDatabase(cameraIp, macAddress, macAddress);
+                        if (!UpdateDatabase(cameraIp, macAddress, macAddress)) return;
                         DbStatusTextBox.Text = "MAC Address was empty, SystemUniqueId was not. Both set from arpMac.";
                         DbStatusTextBox.Foreground = new SolidColorBrush(Colors.GreenYellow);
                     }
@@ -370,7 +376,7 @@ namespace WpfApp3
                     {
                         // The stored MAC becomes the SystemUniqueId, and the ARP value is not
                         // used.
-                        UpdateDatabase(cameraIp, currentMacAddress, currentMacAddress);
+                        if (!UpdateDatabase(cameraIp, currentMacAddress, currentMacAddress)) return;
                         DbStatusTextBox.Text = "MAC Address was not empty, SystemUniqueId was empty. SystemUniqueId set from MAC Address.";
                         DbStatusTextBox.Foreground = new SolidColorBrush(Colors.GreenYellow);
                     }
@@ -379,7 +385,7 @@ namespace WpfApp3
                     {
                         // ARP MACs are colon-separated, so only a stored MAC in the same format
                         // reaches this branch.
-                        UpdateDatabase(cameraIp, currentMacAddress, currentMacAddress);
+                        if (!UpdateDatabase(cameraIp, currentMacAddress, currentMacAddress)) return;
                         DbStatusTextBox.Text = "MAC Address and SystemUniqueId were different, and MAC matches arpMac. SystemUniqueId set to MAC Address.";
                         DbStatusTextBox.Foreground = new SolidColorBrush(Colors.GreenYellow);
                     }
@@ -388,7 +394,7 @@ namespace WpfApp3
                     {
                         // Scenarios 1 to 3 cover every empty case, so here both stored values are
                         // populated.
-                        UpdateDatabase(cameraIp, currentMacAddress, currentMacAddress);
+                        if (!UpdateDatabase(cameraIp, currentMacAddress, currentMacAddress)) return;
                         DbStatusTextBox.Text = "The device is offline, but SystemUniqueId set to MAC Address";
                         DbStatusTextBox.Foreground = new SolidColorBrush(Colors.GreenYellow);
                     }
@@ -416,7 +422,7 @@ namespace WpfApp3
         }
 
         // Helper method to update the database with the provided values
-        private void UpdateDatabase(string cameraIp, string uniqueIdValue, string macAddressValue)
+        private bool UpdateDatabase(string cameraIp, string uniqueIdValue, string macAddressValue)
         {
             // Update query for both SystemUniqueId and MacAddress
             var updateCommand = _Connection.CreateCommand();
@@ -443,7 +449,10 @@ namespace WpfApp3
             else
             {
                 DbStatusTextBox.Text = "Update failed. No rows were affected.";
+                DbStatusTextBox.Foreground = new SolidColorBrush(Colors.Red);
             }
+
+            return rowsAffected > 0;
         }
 
         /// <summary>
@@ -466,9 +475,10 @@ namespace WpfApp3
             // process.
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
+            process.Dispose();
 
             string macAddress = null;
-            Regex regex = new Regex(ipAddress + @"\s+([a-fA-F0-9-]+)", RegexOptions.IgnoreCase);
+            Regex regex = new Regex(@"(?<![\d.])" + Regex.Escape(ipAddress) + @"\s+([a-fA-F0-9-]+)", RegexOptions.IgnoreCase);
             Match match = regex.Match(output);
 
             if (match.Success)
@@ -537,10 +547,9 @@ namespace WpfApp3
             _Connection = new SQLiteConnection(connectionString);
         }
 
-        private void CameraIpTextBox_KeyDown(object sender, KeyEventArgs e)
+        private void CameraIpTextBox_KeyUp(object sender, KeyEventArgs e)
         {
-            // KeyDown fires before the pressed key edits the text, so the lookup sees the text
-            // without that character.
+            // KeyUp fires after the pressed key edits the text, so the lookup sees that character.
             FindInDatabaseButton();
         }
     }

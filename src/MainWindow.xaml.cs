@@ -100,8 +100,8 @@ namespace WpfApp3
             {
                 // Errors inside the search are caught there, so this only sees failures that
                 // escape it.
-                LogResultsTextBox.Items.Clear();
-                LogResultsTextBox.Items.Add($"Error occurred: {ex.Message}");
+                LogResultsListBox.Items.Clear();
+                LogResultsListBox.Items.Add($"Error occurred: {ex.Message}");
             }
             finally
             {
@@ -114,13 +114,13 @@ namespace WpfApp3
         {
             // Clearing the selection below raises this event again with nothing selected, and this
             // check turns that second pass into a no-op.
-            if (LogResultsTextBox.SelectedItem != null)
+            if (LogResultsListBox.SelectedItem != null)
             {
                 // Set the CameraIpTextBox.Text with the selected item
-                CameraIpTextBox.Text = LogResultsTextBox.SelectedItem.ToString();
+                CameraIpTextBox.Text = LogResultsListBox.SelectedItem.ToString();
 
                 // Clear the selection after copying the value
-                LogResultsTextBox.SelectedItem = null;
+                LogResultsListBox.SelectedItem = null;
 
                 FindInDatabaseButton(); // Run the database search with the new IP
             }
@@ -138,7 +138,7 @@ namespace WpfApp3
 
             // Every control access in this method goes through Dispatcher.Invoke because it runs
             // on a pool thread.
-            this.Dispatcher.Invoke(() => LogResultsTextBox.Items.Clear()); // Clear previous results
+            this.Dispatcher.Invoke(() => LogResultsListBox.Items.Clear()); // Clear previous results
 
             try
             {
@@ -164,7 +164,7 @@ namespace WpfApp3
                                 if (!string.IsNullOrWhiteSpace(ip) && foundAddresses.Add(ip))
                                 {
                                     // Add the found IP address to the ListBox in real-time
-                                    this.Dispatcher.Invoke(() => LogResultsTextBox.Items.Add(ip));
+                                    this.Dispatcher.Invoke(() => LogResultsListBox.Items.Add(ip));
                                 }
                             }
                         }
@@ -174,14 +174,14 @@ namespace WpfApp3
             catch (Exception ex)
             {
                 // A read error ends the scan at that file, and addresses already listed stay.
-                this.Dispatcher.Invoke(() => LogResultsTextBox.Items.Add($"Error reading logs: {ex.Message}"));
+                this.Dispatcher.Invoke(() => LogResultsListBox.Items.Add($"Error reading logs: {ex.Message}"));
             }
 
             // If no unique results are found
             if (foundAddresses.Count == 0)
             {
                 // Also added after a read error when nothing was found before it.
-                this.Dispatcher.Invoke(() => LogResultsTextBox.Items.Add("No duplicate mac address issues found :)"));
+                this.Dispatcher.Invoke(() => LogResultsListBox.Items.Add("No duplicate mac address issues found :)"));
             }
         }
 
@@ -346,8 +346,8 @@ namespace WpfApp3
                         }
                     }
 
-                    // Use the macAddress from the 'test' TextBox, assume it's provided correctly
-                    string macAddress = test.Text; // macAddress passed from 'test' TextBox
+                    // Use the macAddress from the ARP MAC Address box, assume it's provided correctly
+                    string macAddress = ArpMacTextBox.Text; // macAddress passed from ARP MAC Address box
 
                     // The device is offline and no MAC is stored, so there is nothing to set either value from
                     if (macAddress == "device offline" && string.IsNullOrEmpty(currentMacAddress))
@@ -461,7 +461,7 @@ namespace WpfApp3
         /// </summary>
         private string GetMacAddress(string ipAddress)
         {
-            test.Text = "";
+            ArpMacTextBox.Text = "";
 
             Process process = new Process();
             process.StartInfo.FileName = "cmd.exe";
@@ -484,17 +484,17 @@ namespace WpfApp3
             if (match.Success)
             {
                 macAddress = match.Groups[1].Value.Replace('-', ':');
-                test.Background = new SolidColorBrush(Colors.White);
-                test.Foreground = new SolidColorBrush(Colors.Black);
+                ArpMacTextBox.Background = new SolidColorBrush(Colors.White);
+                ArpMacTextBox.Foreground = new SolidColorBrush(Colors.Black);
             }
             else
             {
                 macAddress = "device offline";
-                test.Background = new SolidColorBrush(Colors.Red);
-                test.Foreground = new SolidColorBrush(Colors.White);
+                ArpMacTextBox.Background = new SolidColorBrush(Colors.Red);
+                ArpMacTextBox.Foreground = new SolidColorBrush(Colors.White);
             }
 
-            test.Text = macAddress;
+            ArpMacTextBox.Text = macAddress;
 
             return macAddress;
         }

@@ -122,7 +122,7 @@ namespace WpfApp3
                 // Clear the selection after copying the value
                 LogResultsListBox.SelectedItem = null;
 
-                FindInDatabaseButton(); // Run the database search with the new IP
+                FindInDatabase(); // Run the database search with the new IP
             }
         }
 
@@ -186,7 +186,7 @@ namespace WpfApp3
         }
 
         // Runs the database search for the entered camera IP
-        private void FindInDatabaseButton()
+        private void FindInDatabase()
         {
             // Runs on list selection and on every key press in the IP box, and each call reruns
             // arp and the database query.
@@ -550,7 +550,7 @@ namespace WpfApp3
         private void CameraIpTextBox_KeyUp(object sender, KeyEventArgs e)
         {
             // KeyUp fires after the pressed key edits the text, so the lookup sees that character.
-            FindInDatabaseButton();
+            FindInDatabase();
         }
     }
 }

@@ -133,7 +133,7 @@ namespace WpfApp3
             string searchString = "already exist in Application Server";
             var searchStringCroped = "already exist device is '";
 
-            // Use HashSet to store unique IP addresses (instead of List<string>)
+            // Use HashSet to store unique IP addresses
             var foundAddresses = new HashSet<string>();
 
             // Every control access in this method goes through Dispatcher.Invoke because it runs
@@ -240,12 +240,9 @@ namespace WpfApp3
                         // Host is null only when no row matched, since the query filters on it.
                         if (readResult != null && readResult.Host != null)
                         {
-                            var MacAddressResult = readResult.MacAddress;
-                            var UniqueResult = readResult.SystemUniqueId;
-
-                            // Display the result in the Result TextBox
-                            unique.Text = UniqueResult;
-                            mac.Text = MacAddressResult;
+                            // Display the result in the MAC Address and SystemUniqueId boxes
+                            unique.Text = readResult.SystemUniqueId;
+                            mac.Text = readResult.MacAddress;
 
                             // Equal, non-empty stored values are treated as the correct state.
                             if (unique.Text == mac.Text && mac.Text != "")
